@@ -1,0 +1,47 @@
+/*
+ * Orders posted messages by arrival: each post enqueues its message, then polls every millisecond
+ * until that message is at the head of the queue. Dispose cancels the wait, so pending posts end
+ * with a cancellation exception.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Threading.Tasks;
+
+namespace Privobex.Agents.Service
+{
+    internal sealed partial class SynchronizedMessageWriter : IDisposable
+    {
+        private readonly ConcurrentQueue<AgentMessageContainer> messageQueue = new ConcurrentQueue<AgentMessageContainer>();
+
+        public bool IsEmpty => this.messageQueue.IsEmpty;
+        
+        public Task PostMessageAsync(AgentMessageContainer message)
+        {
+            return this.PostMessageInternalAsync(message);
+        }
+        /// <summary>
+        /// Unlike PostMessageAsync, this returns no task, so the caller cannot wait for its turn or
+        /// see its exceptions.
+        /// </summary>
+        public async void PostMessage(AgentMessageContainer message)
+        {
+            await this.PostMessageInternalAsync(message).ConfigureAwait(false);
+        }
+        public void Dispose()
+        {
+            this.lockCancellation.Cancel();
+        }
+
+        private async Task PostMessageInternalAsync(AgentMessageContainer message)
+        {
+            this.messageQueue.Enqueue(message);
+            AgentMessageContainer? result;
+            // The loop ends only when this exact message is first in the queue; the delay throws
+            // once Dispose cancels the token.
+            while (!this.messageQueue.TryPeek(out result) || result != message)
+                await Task.Delay(1, this.lockCancellation.Token).ConfigureAwait(false);
+
+            this.lockCancellation.Token.ThrowIfCancellationRequested();
+        }
+    }
+}

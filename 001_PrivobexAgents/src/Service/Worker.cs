@@ -1,0 +1,25 @@
+/*
+ * Keeps the host alive by waking every 250 milliseconds until stop is requested; when the stopping
+ * token fires, the registered callback disposes the shared agent connector.
+ */
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace Privobex.Agents.Service
+{
+    public sealed class Worker : BackgroundService
+    {
+        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        {
+            using var registration = stoppingToken.Register(() => PrivobexAgentConnector.Instance.Dispose());
+
+            while (!stoppingToken.IsCancellationRequested)
+            {
+                await Task.Delay(250).ConfigureAwait(false);
+            }
+        }
+    }
+}
