@@ -14,89 +14,12 @@ namespace Privobex.Agents.Hosting
 {
     internal sealed partial class VirtualAgentHost
     {
-        public static string MessengerPrefix => "-messengerPrefix=";
+        private SlimProcess agentProcess;
+        private Task terminateTask = Task.CompletedTask;
+        private bool disposed;
 
-        public AgentType AgentType { get; }
-        public string InstanceId { get; }
-        public ScopedConfig Config { get; }
-
-        public void Start(int sessionId, IConnectionContext connectionContext)
-        {
-            var sb = new StringBuilder(@"/VIRTUALHOST ");
-            if (this.environment.Config.ConnectionMode == ConnectionMode.Push)
-                sb.Append("/PUSH ");
-
-            sb.AppendFormat(
-                "/PORT={0} \"-installRoot={1}\" \"-productId={2}\" messengerPrefix= \"-instanceId={3}\" -isolated",
-                this.Config.Port,
-                this.environment.GetAgentRootPath(this.AgentType).TrimEnd('/', '\\'),
-                this.AgentType,
-                this.InstanceId
-            );
-
-            var isolation = PrivobexLib.TryParseEnum<IsolationType>(this.executionPolicy.IsolationType) ?? IsolationType.None;
-            bool targetAppHost = connectionContext.UserName != null && (isolation == IsolationType.ImpersonateOnly || isolation == IsolationType.AppDomain);
-
-            var exePath = targetAppHost ? this.appHostPath : this.hostPath;
-            var fileName = targetAppHost ? this.appHostName : this.hostName;
-            var fullPath = Path.Combine(exePath, fileName);
-            if (targetAppHost)
-            {
-                if (!File.Exists(fullPath))
-                {
-                    targetAppHost = false;
-                    exePath = this.hostPath;
-                    fileName = this.hostName;
-                    fullPath = Path.Combine(exePath, fileName);
-                    this.LogError($"Configured isolation type is {isolation}, but {this.appHostName} not found; defaulting to no isolation.");
-                }
-            }
-
-            Log.Info($"Starting {fullPath} {sb}");
-
-            var slimInfo = new SlimProcessStartInfo
-            {
-                FileName = fullPath,
-                Arguments = { sb.ToString() },
-                Exited = this.Agent_Exited
-            };
-
-            if (targetAppHost)
-            {
-                slimInfo.UserName = connectionContext.UserName;
-                slimInfo.Password = connectionContext.Password;
-            }
-
-            this.agentProcess = SlimProcess.Start(slimInfo);
-        }
-        public void Stop(bool force)
-        {
-            if (this.agentProcess == null || this.disposed)
-                return;
-
-            this.LogDebug("Process ID: " + this.agentProcess.Id);
-            if (force)
-            {
-                this.agentProcess.Kill();
-                this.terminateTask = Task.FromResult(0);
-            }
-            else
-            {
-                this.terminateTask = this.TerminateAsync();
-            }
-        }
-        public void Restart()
-        {
-            this.RestartInternalAsync();
-        }
-        public Task SendMessageAsync(int sessionId, AgentMessageContainer message)
-        {
-            return this.messenger.PostMessageAsync(sessionId, message);
-        }
-        public void DisconnectSession(int sessionId)
-        {
-            this.messenger.DisconnectSession(sessionId);
-        }
+        public void Dispose() => this.Stop(true);
+        private Task SendMessageAsync(int sessionId, IMessage message) => this.SendMessageAsync(sessionId, new AgentMessageContainer(message, 0));
 
         async void RestartInternalAsync()
         {

@@ -10,7 +10,7 @@ using Privobex.Agents.Connections;
 
 namespace Privobex.Agents.Hosting
 {
-    internal sealed class VirtualAgentHost
+    internal sealed partial class VirtualAgentHost
     {
         /// <summary>
         /// Matches "bin" alone or "bin" followed by digits only; an empty group means the

@@ -18,7 +18,7 @@ namespace Privobex.Agents.Service
     /// drop, redials every ReconnectDelay until disposed. Sessions opened over that one connection
     /// are tracked here by random id.
     /// </summary>
-    internal sealed class PrivobexAgentConnector : IDisposable, IMetaPullAgentEnvironment
+    internal sealed partial class PrivobexAgentConnector : IDisposable, IMetaPullAgentEnvironment
     {
         private readonly object syncLock = new object();
         private readonly CancellationTokenSource disposeSource = new CancellationTokenSource();
