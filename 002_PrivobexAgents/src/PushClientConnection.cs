@@ -38,7 +38,7 @@ namespace Privobex.Agents
 
         #region API
 
-        public async Task ReceiveHandshakeAsync(CancellationToken cancellationToken)
+        public override async Task ReceiveHandshakeAsync(CancellationToken cancellationToken)
         {
             try
             {

@@ -1,5 +1,5 @@
 /*
- * Entry point: it throws unless the process runs as LocalSystem, then builds a generic host that
+ * Entry point: on Windows it throws unless the process runs as LocalSystem, then builds a generic host that
  * runs as a Windows service with console-only logging and the Worker background service. The
  * static Log is given the host's logger before the host runs.
  */
@@ -15,7 +15,7 @@ namespace Privobex.Agents.Service
     {
         public static void Main(string[] args)
         {
-            if (!WindowsIdentity.GetCurrent().IsSystem)
+            if (Util.IsWindows && !WindowsIdentity.GetCurrent().IsSystem)
                 throw new InvalidOperationException("PrivobexAgent.exe must run as LocalSystem account.");
 
             var host = Host

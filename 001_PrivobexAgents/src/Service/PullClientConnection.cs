@@ -4,6 +4,7 @@
  * carries the configured id and the public key expected from the server.
  */
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -21,6 +22,13 @@ namespace Privobex.Agents.Service
 {
     internal class PullClientConnection : PullAgentConnection, IClientConnection
     {
+        public PullClientConnection(Stream stream, IMetaPullAgentEnvironment environment) : base(stream, environment)
+        {
+        }
+        public PullClientConnection(IMetaPullAgentEnvironment environment) : base(null, environment)
+        {
+        }
+
         public AgentConnectionConfig Config => ((PrivobexAgentConnector)this.environment).Config;
         IMetaAgentEnvironment? IClientConnection.MetaAgentEnvironment => base.environment;
 

@@ -1,10 +1,11 @@
 /*
  * Orders posted messages by arrival: each post enqueues its message, then polls every millisecond
- * until that message is at the head of the queue. Dispose cancels the wait, so pending posts end
- * with a cancellation exception.
+ * until that message is at the head of the queue, sends it and removes it from the queue. Dispose
+ * cancels the wait, so pending posts end with a cancellation exception.
  */
 using System;
 using System.Collections.Concurrent;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Privobex.Agents.Service
@@ -12,6 +13,13 @@ namespace Privobex.Agents.Service
     internal sealed partial class SynchronizedMessageWriter : IDisposable
     {
         private readonly ConcurrentQueue<AgentMessageContainer> messageQueue = new ConcurrentQueue<AgentMessageContainer>();
+        private readonly CancellationTokenSource lockCancellation = new CancellationTokenSource();
+        private readonly Func<AgentMessageContainer, Task> sendMessageAsync;
+
+        public SynchronizedMessageWriter(Func<AgentMessageContainer, Task> sendMessageAsync)
+        {
+            this.sendMessageAsync = sendMessageAsync;
+        }
 
         public bool IsEmpty => this.messageQueue.IsEmpty;
         
@@ -42,6 +50,14 @@ namespace Privobex.Agents.Service
                 await Task.Delay(1, this.lockCancellation.Token).ConfigureAwait(false);
 
             this.lockCancellation.Token.ThrowIfCancellationRequested();
+            try
+            {
+                await this.sendMessageAsync(message).ConfigureAwait(false);
+            }
+            finally
+            {
+                this.messageQueue.TryDequeue(out _);
+            }
         }
     }
 }

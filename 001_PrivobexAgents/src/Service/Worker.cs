@@ -1,6 +1,6 @@
 /*
- * Keeps the host alive by waking every 250 milliseconds until stop is requested; when the stopping
- * token fires, the registered callback disposes the shared agent connector.
+ * Starts the agent service, then keeps the host alive by waking every 250 milliseconds until stop
+ * is requested; when the stopping token fires, the registered callback stops the service.
  */
 using System;
 using System.Threading;
@@ -14,7 +14,8 @@ namespace Privobex.Agents.Service
     {
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
-            using var registration = stoppingToken.Register(() => PrivobexAgentConnector.Instance.Dispose());
+            AgentService.Instance.Start();
+            using var registration = stoppingToken.Register(() => AgentService.Instance.Stop());
 
             while (!stoppingToken.IsCancellationRequested)
             {
