@@ -40,12 +40,13 @@ namespace Privobex.Stubs
             writer.Write(maximumVersion);
             await this.stream.WriteAsync(handshake.ToArray());
 
+            // Replies have the same form in every protocol version, the form that 2000 reads.
             var reader = new BinaryReader(this.stream);
             this.EncryptionMode = reader.ReadByte();
             if (this.EncryptionMode == (int)AgentEncryptionMode.Full)
-                this.formatter = MessageFormatter.CreateAes(maximumVersion, aesKey, reader.ReadBytes(16));
+                this.formatter = MessageFormatter.CreateAes(2000, aesKey, reader.ReadBytes(16));
             else
-                this.formatter = MessageFormatter.CreateStandard(maximumVersion);
+                this.formatter = MessageFormatter.CreateStandard(2000);
 
             this.ResponseValue = reader.ReadInt32();
             this.ServerVersion = new Version(reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32());
