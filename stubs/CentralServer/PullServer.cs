@@ -42,7 +42,7 @@ namespace Privobex.Stubs
         public static async Task<(int MessageTypeCode, int SessionId, byte[] Data)?> ReadFrameAsync(Stream stream)
         {
             var header = new byte[13];
-            if (await stream.ReadAtLeastAsync(header, 4, false) < 4)
+            if (await stream.ReadAtLeastAsync(header.AsMemory(0, 4), 4, false) < 4)
                 return null;
 
             await stream.ReadExactlyAsync(header, 4, 9);

@@ -96,9 +96,9 @@ namespace Privobex.Agents.Service
         }
         public int CreateSession(IConnectionContext context)
         {
-            // Only product codes in the BuildMaster..Otter range are accepted; anything else is
+            // Only product codes in the Otter..BuildMaster range are accepted; anything else is
             // rejected before a virtual host is created.
-            if (context.Product < AgentType.BuildMaster || context.Product > AgentType.Otter)
+            if (context.Product < AgentType.Otter || context.Product > AgentType.BuildMaster)
                 throw new InvalidOperationException($"Invalid product code received for set connection context ({context.Product}).");
 
             var overriddenContext = context;
