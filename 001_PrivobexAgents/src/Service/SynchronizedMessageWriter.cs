@@ -29,11 +29,18 @@ namespace Privobex.Agents.Service
         }
         /// <summary>
         /// Unlike PostMessageAsync, this returns no task, so the caller cannot wait for its turn or
-        /// see its exceptions.
+        /// see its exceptions; a message that cannot be sent is logged and dropped.
         /// </summary>
         public async void PostMessage(AgentMessageContainer message)
         {
-            await this.PostMessageInternalAsync(message).ConfigureAwait(false);
+            try
+            {
+                await this.PostMessageInternalAsync(message).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                Log.Debug("Message not sent: " + ex.Message);
+            }
         }
         public void Dispose()
         {

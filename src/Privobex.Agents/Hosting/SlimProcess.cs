@@ -45,11 +45,12 @@ namespace Privobex.Agents.Hosting
             foreach (var argument in info.Arguments)
                 startInfo.ArgumentList.Add(argument);
 
+            // A password is taken on Windows only; elsewhere a service running as root starts the
+            // worker as the user directly.
             if (info.UserName != null)
-            {
                 startInfo.UserName = info.UserName;
+            if (info.Password != null)
                 startInfo.Password = info.Password;
-            }
 
             var slim = new SlimProcess(new Process { StartInfo = startInfo, EnableRaisingEvents = true });
             if (info.Exited != null)
