@@ -3,7 +3,7 @@
  * target folder into a fresh backup folder, then moves the source folder into the target location,
  * and finally recreates the Logs and Temp folders. Each step catches its own errors and logs them,
  * then reports failure through the return value instead of throwing. Rollback attempts three moves
- * in turn to put the folders back. Dispose only sets a flag.
+ * in turn to put the folders back, through the origin folder. Dispose only sets a flag.
  */
 using System;
 using System.Diagnostics;
@@ -28,6 +28,12 @@ namespace Privobex.Agents.Service
         private readonly string serviceName;
         private readonly int processId;
         private bool disposed;
+
+        public ServerUpdater(string sourcePath, string targetPath, string originPath, string backupPath, string serviceName, int processId)
+        {
+            (this.sourcePath, this.targetPath, this.originPath, this.backupPath, this.serviceName, this.processId) = (sourcePath, targetPath, originPath, backupPath, serviceName, processId);
+        }
+
         public bool Update()
         {
             try
@@ -75,17 +81,17 @@ namespace Privobex.Agents.Service
         {
             try
             {
-                Directory.Move(this.targetPath, this.sourcePath);
+                this.MoveDirectory(this.targetPath, this.originPath);
             }
             catch (Exception ex)
             {
-                Log.Error("Failed to move " + this.targetPath + " to " + this.sourcePath);
+                Log.Error("Failed to move " + this.targetPath + " to " + this.originPath);
                 Log.Error(ex.ToString());
             }
 
             try
             {
-                Directory.Move(this.backupPath, this.targetPath);
+                this.MoveDirectory(this.backupPath, this.targetPath);
             }
             catch (Exception ex)
             {
@@ -95,7 +101,7 @@ namespace Privobex.Agents.Service
 
             try
             {
-                Directory.Move(this.originPath, this.sourcePath);
+                this.MoveDirectory(this.originPath, this.sourcePath);
             }
             catch (Exception ex)
             {
@@ -139,11 +145,13 @@ namespace Privobex.Agents.Service
             this.MoveDirectory(this.sourcePath, this.targetPath);
         }
         /// <summary>
-        /// Moves a folder, then tries to recreate an empty folder at the old path; any error from
-        /// recreating it is ignored.
+        /// Moves a folder in place of an empty one, then tries to recreate an empty folder at the
+        /// old path; any error from recreating it is ignored.
         /// </summary>
         private void MoveDirectory(string opDir, string npDir)
         {
+            if (Directory.Exists(npDir))
+                Directory.Delete(npDir);
             Directory.Move(opDir, npDir);
             try { Directory.CreateDirectory(opDir); } catch { }
         }
