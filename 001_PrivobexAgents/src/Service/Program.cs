@@ -1,7 +1,8 @@
 /*
- * Entry point: on Windows it throws unless the process runs as LocalSystem, then builds a generic host that
- * runs as a Windows service with console-only logging and the Worker background service. The
- * static Log is given the host's logger before the host runs.
+ * Entry point: on Windows it throws unless the process runs as LocalSystem, then builds a generic
+ * host that runs as a Windows service (elsewhere as a console program) with console-only logging
+ * and the Worker background service. The static Log is given the host's logger before the host
+ * runs.
  */
 using System;
 using System.Security.Principal;
