@@ -80,7 +80,6 @@ namespace Privobex.Agents.Hosting
         {
             if (force)
             {
-                this.Process.Kill();
                 this.ReleaseAndTerminateProcess();
                 return;
             }
@@ -95,12 +94,13 @@ namespace Privobex.Agents.Hosting
                 {
                 }
 
-                if (!this.Process.WaitForExit(10000))
-                    this.Process.Kill();
-
+                this.Process.WaitForExit(10000);
                 this.ReleaseAndTerminateProcess();
             });
         }
+        /// <summary>
+        /// Kills the worker if it still runs and frees its messenger; later calls do nothing.
+        /// </summary>
         public void ReleaseAndTerminateProcess()
         {
             if (Interlocked.Exchange(ref this.released, 1) == 1)
