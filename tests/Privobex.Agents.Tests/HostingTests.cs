@@ -154,10 +154,20 @@ namespace Privobex.Agents.Tests
         }
 
         [Fact]
-        public void ScopedConfigRefusesInvalidInstanceAndUnknownProduct()
+        public async Task InvalidInstanceAndUnknownProductAreRefusedAndAgentGoesOn()
         {
             Assert.Throws<ArgumentException>(() => ScopedConfig.FromAgentType(AgentType.Otter).RootPath("a" + Path.GetInvalidFileNameChars()[0]));
             Assert.Throws<ArgumentException>(() => ScopedConfig.FromAgentType(AgentType.Meta));
+
+            ListenerTests.StartAgent();
+            foreach (var (instanceId, expected) in new[] { ("a/b", " error System.ArgumentException: Invalid instance ID."), ("test", " OK ") })
+            {
+                using var client = new PushClient();
+                await client.ConnectAsync("127.0.0.1", 46350);
+                await client.SendAsync(AgentCommandDispatcher.SetConnectionContextCommand, MetaRequest.Create(w => MetaRequest.WriteContext(w, (byte)AgentType.Otter, instanceId)));
+                Assert.Contains(expected, MetaRequest.Describe((await client.ReceiveAsync()).Value.Data));
+                await Task.Delay(500);
+            }
         }
 
         private sealed class Context(bool isolated, string userName) : IConnectionContext

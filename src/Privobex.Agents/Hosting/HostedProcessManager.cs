@@ -23,6 +23,8 @@ namespace Privobex.Agents.Hosting
         }
         public VirtualAgentHost GetVirtualHost(AgentType agentType, string instanceId)
         {
+            // Refuses an instance id that the host's folders cannot take before any host is kept.
+            ScopedConfig.FromAgentType(agentType).RootPath(instanceId);
             var key = new VirtualAgentHostKey(agentType, instanceId);
             lock (this.hosts)
             {
