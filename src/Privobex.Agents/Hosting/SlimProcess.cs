@@ -17,8 +17,6 @@ namespace Privobex.Agents.Hosting
             this.process = process;
         }
 
-        public int Id => this.process.Id;
-
         /// <summary>
         /// Starts a worker with the messenger name and its instance's root path as arguments.
         /// </summary>
