@@ -75,7 +75,7 @@ namespace Privobex.Agents.Tests
         }
 
         [Fact]
-        public async Task WriterSendsMessagesInPostingOrder()
+        public async Task WriterSendsInPostingOrderAndDropsWaitingMessageOnDispose()
         {
             var sent = new List<int>();
             using var writer = new SynchronizedMessageWriter(async m =>
@@ -87,6 +87,16 @@ namespace Privobex.Agents.Tests
             var posts = Enumerable.Range(1, 20).Select(i => writer.PostMessageAsync(new AgentMessageContainer(i, Stream.Null))).ToArray();
             await Task.WhenAll(posts).WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(Enumerable.Range(1, 20), sent);
+
+            // A message still waiting for its turn when the writer is disposed is dropped.
+            var gate = new TaskCompletionSource();
+            var blocked = new SynchronizedMessageWriter(async m => { await gate.Task; sent.Add(m.MessageTypeCode); });
+            blocked.PostMessage(new AgentMessageContainer(21, Stream.Null));
+            blocked.PostMessage(new AgentMessageContainer(22, Stream.Null));
+            blocked.Dispose();
+            gate.SetResult();
+            await Task.Delay(100);
+            Assert.Equal(Enumerable.Range(1, 21), sent);
         }
     }
 }

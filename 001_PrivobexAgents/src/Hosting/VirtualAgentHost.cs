@@ -28,7 +28,15 @@ namespace Privobex.Agents.Hosting
             this.LogInfo("Restarting...");
 
             this.Stop(false);
-            await this.terminateTask.ConfigureAwait(false);
+            try
+            {
+                await this.terminateTask.ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                // The process is killed below.
+                this.LogWarning("Process did not terminate: " + ex.Message);
+            }
             this.Dispose();
 
             this.LogInfo("Process terminated");

@@ -31,7 +31,8 @@ namespace Privobex.Agents.Service
 
         /// <summary>
         /// Returns the accepted client, or null when cancellation was signalled or the accept
-        /// failed; a null result ends the pull loop.
+        /// failed otherwise; a null result ends the pull loop. A socket or security failure
+        /// concerns one client, so it is thrown as an IOException and the loop accepts the next.
         /// </summary>
         async Task<PullClientConnection?> WaitOnAcceptAsync()
         {
@@ -39,10 +40,13 @@ namespace Privobex.Agents.Service
             // AcceptTcpClientAsync takes no token, so this helper waits for cancellation, marks
             // the local source, and then opens a throwaway loopback connection so that the pending
             // accept returns.
+            // The token is read here and not handed to Task.Run, so the helper runs even when
+            // Dispose cancels before it starts.
+            var pullToken = this.pullCancellationToken.Token;
             var cancelTask = Task.Run(
                 async () =>
                 {
-                    await this.pullCancellationToken.Token.WaitForSignalAsync().ConfigureAwait(false);
+                    await pullToken.WaitForSignalAsync().ConfigureAwait(false);
                     waitToConnect.Cancel();
                     try
                     {
@@ -55,8 +59,7 @@ namespace Privobex.Agents.Service
                     {
                         // Just a dummy connection, who cares if it fails.
                     }
-                },
-                this.pullCancellationToken.Token
+                }
             );
 
             try
@@ -82,8 +85,7 @@ namespace Privobex.Agents.Service
             }
             catch (Exception ex) when (ex.ContainsType(typeof(SocketException), typeof(SecurityException)))
             {
-                // Socket and security failures end the wait quietly with null.
-                return null;
+                throw new IOException(ex.Message, ex);
             }
             catch (Exception ex)
             {
@@ -109,7 +111,7 @@ namespace Privobex.Agents.Service
                 {
                     Log.Debug("Waiting for connection...");
                     PullClientConnection? channel = await this.WaitOnAcceptAsync();
-                    // A null channel ends the loop, so a single failed accept stops the listener.
+                    // A null channel ends the loop.
                     if (cancellationToken.IsCancellationRequested || channel == null)
                         break;
 

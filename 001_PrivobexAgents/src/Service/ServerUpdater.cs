@@ -74,11 +74,12 @@ namespace Privobex.Agents.Service
             return true;
         }
         /// <summary>
-        /// Each move is attempted even if an earlier one failed; only a failure of the last move
-        /// makes the result false.
+        /// Each move is attempted even if an earlier one failed; a failure to restore the backup
+        /// or of the last move makes the result false.
         /// </summary>
         public bool Rollback()
         {
+            var restored = true;
             try
             {
                 this.MoveDirectory(this.targetPath, this.originPath);
@@ -97,6 +98,7 @@ namespace Privobex.Agents.Service
             {
                 Log.Error("Failed to move " + this.backupPath + " to " + this.targetPath);
                 Log.Error(ex.ToString());
+                restored = false;
             }
 
             try
@@ -110,7 +112,7 @@ namespace Privobex.Agents.Service
                 return false;
             }
 
-            return true;
+            return restored;
         }
         private void BackupFiles()
         {
