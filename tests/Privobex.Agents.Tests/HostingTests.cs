@@ -134,17 +134,19 @@ namespace Privobex.Agents.Tests
             var host = this.NewHost();
             try
             {
+                host.Start(4, new Context(isolated: true, userName: null));
                 host.Start(1, new Context(isolated: false, userName: null));
                 host.Start(2, new Context(isolated: true, userName: null));
                 host.Start(3, new Context(isolated: false, userName: Environment.UserName));
-                foreach (var sessionId in new[] { 1, 2, 3 })
+                foreach (var sessionId in new[] { 1, 2, 3, 4 })
                     await host.SendMessageAsync(sessionId, new AgentMessageContainer(10, new MemoryStream(MetaRequest.Create(w => w.Write("x")))) { AgentType = AgentType.Otter });
 
-                for (int i = 0; i < 100 && processes.Count < 3; i++)
+                for (int i = 0; i < 100 && processes.Count < 4; i++)
                     await Task.Delay(50);
 
                 Assert.NotSame(processes[1], processes[2]);
                 Assert.NotSame(processes[1], processes[3]);
+                Assert.NotSame(processes[1], processes[4]);
             }
             finally
             {

@@ -293,9 +293,9 @@ namespace Privobex.Agents.Hosting
                     }
                 }
 
-                // Only the first started worker becomes the default; user-specific workers started
-                // later do not replace it.
-                if (this.current == null)
+                // Only the first started worker that any session may share becomes the default;
+                // isolated and user-specific workers never do.
+                if (this.current == null && (connectionContext == null || (!connectionContext.Isolated && string.IsNullOrEmpty(connectionContext.UserName))))
                 {
                     this.current = currentProcess;
                 }
