@@ -109,6 +109,11 @@ namespace Privobex.Agents.Tests
             Assert.Equal("bin1", File.ReadAllText(Path.Combine(agents, ".current")));
             Assert.Equal("two", File.ReadAllText(Path.Combine(agents, "bin1", "a.dll")));
             Assert.False(File.Exists(extension));
+
+            // An update whose version marker cannot be written fails instead of being lost.
+            File.Delete(Path.Combine(agents, ".current"));
+            Directory.CreateDirectory(Path.Combine(agents, ".current"));
+            Assert.Throws<IOException>(() => host.InstallAgentUpdate(new UpdateAgentCommand { Assemblies = [Payload("a.dll", "three")] }));
         }
 
         [Fact]

@@ -439,9 +439,11 @@ namespace Privobex.Agents.Hosting
             {
                 File.WriteAllText(dataFile, name);
             }
-            catch
+            catch (Exception ex)
             {
-                // get them next time
+                // An unmarked version would never start and would be deleted by the clean-up, so
+                // the update fails instead.
+                throw new IOException("Could not mark " + name + " as the current agent version.", ex);
             }
         }
 
