@@ -88,7 +88,7 @@ namespace Privobex.Agents.Hosting
             {
                 try
                 {
-                    await this.PostMessageAsync(0, new AgentMessageContainer(new ShutdownMessageMessage(), 0)).ConfigureAwait(false);
+                    await this.PostMessageAsync(0, new AgentMessageContainer(new ShutdownMessage(), 0)).ConfigureAwait(false);
                 }
                 catch (Exception ex) when (ex is OperationCanceledException || ex is ObjectDisposedException)
                 {

@@ -45,7 +45,7 @@ namespace Privobex.Agents.Hosting
     /// <summary>
     /// Sent to a worker in session 0 to ask it to exit.
     /// </summary>
-    internal sealed class ShutdownMessageMessage : IMessage
+    internal sealed class ShutdownMessage : IMessage
     {
         public const int TypeCode = -2;
 

@@ -54,7 +54,7 @@ namespace Privobex.Agents.Hosting
             if (this.agentProcess == null)
                 return;
 
-            await this.SendMessageAsync(0, new ShutdownMessageMessage()).ConfigureAwait(false);
+            await this.SendMessageAsync(0, new ShutdownMessage()).ConfigureAwait(false);
 
             if (!this.agentProcess.WaitForExit(3000))
             {
