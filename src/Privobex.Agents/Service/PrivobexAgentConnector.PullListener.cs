@@ -27,7 +27,6 @@ namespace Privobex.Agents.Service
     {
         private TcpListener listener;
         private (X509Certificate2 Certificate, AgentConnectionConfig Config) cert;
-        private CancellationTokenSource pullCancellationToken => this.disposeSource;
 
         /// <summary>
         /// Returns the accepted client, or null when cancellation was signalled or the accept
@@ -42,7 +41,7 @@ namespace Privobex.Agents.Service
             // accept returns.
             // The token is read here and not handed to Task.Run, so the helper runs even when
             // Dispose cancels before it starts.
-            var pullToken = this.pullCancellationToken.Token;
+            var pullToken = this.disposeSource.Token;
             var cancelTask = Task.Run(
                 async () =>
                 {
