@@ -106,9 +106,9 @@ namespace Privobex.Agents.Service
                     break;
                 }
 
-                // Type 5 messages are handled inline, so the next message is not read until this
-                // one finishes; all others run concurrently.
-                if (message.MessageTypeCode == 5)
+                // Set-connection-context messages are handled inline, so the next message is not
+                // read until this one finishes; all others run concurrently.
+                if (message.MessageTypeCode == AgentCommandDispatcher.SetConnectionContextCommand)
                     await this.ProcessReceivedMessageInternal(sessionId, channel, message);
                 else
                     _ = Task.Run(() => this.ProcessReceivedMessageInternal(sessionId, channel, message));
