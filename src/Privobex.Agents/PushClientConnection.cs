@@ -89,8 +89,7 @@ namespace Privobex.Agents
                     if (encryptionType == AgentEncryptionMode.Full)
                     {
                         var initializationVector = new byte[16];
-                        var rng = new RNGCryptoServiceProvider();
-                        using (rng)
+                        using (var rng = new RNGCryptoServiceProvider())
                         {
                             rng.GetBytes(initializationVector);
                         }

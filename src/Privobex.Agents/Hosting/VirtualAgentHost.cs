@@ -126,8 +126,7 @@ namespace Privobex.Agents.Hosting
             {
                 if (update.Assemblies != null && update.Assemblies.Length > 0)
                 {
-                    var config = Config;
-                    var bp = config.BinariesPath(InstanceId);
+                    var bp = Config.BinariesPath(InstanceId);
                     Directory.CreateDirectory(bp);
                     // Each match becomes a nullable version: "bin" gives null, "bin3" gives 3.
                     // Names that fail the pattern are dropped before parsing.
@@ -178,8 +177,7 @@ namespace Privobex.Agents.Hosting
                 }
                 if (update.Extensions != null && update.Extensions.Length > 0)
                 {
-                    var config = Config;
-                    var ep = config.ExtensionsPath(InstanceId);
+                    var ep = Config.ExtensionsPath(InstanceId);
                     Directory.CreateDirectory(ep);
 
                     foreach (var file in update.Extensions)

@@ -199,7 +199,7 @@ namespace Privobex.Agents.Service
             }
             catch
             {
-                ((IDisposable)tcpClient).Dispose();
+                tcpClient.Dispose();
                 throw;
             }
         }
